@@ -1,0 +1,9 @@
+namespace MdcWebApi.Models
+{
+    public class Job
+    {
+        public int id { get; set; }
+        public string number  { get; set; }
+        public string name { get; set; }
+    }
+}
