@@ -34,7 +34,7 @@ namespace MdcWebApiService
 
             if (XMLPath.Trim().Length == 0)
             {
-                _FilePath = @"C:\Northwind Software\MDC Web Service\MdcWebApi.config";
+                _FilePath = @"C:\Predator Software\MDC Web Service\MdcWebApi.config";
             }
             else
             {

@@ -21,7 +21,7 @@ namespace MdcWebApiConfig
     /// </summary>
     public partial class MainWindow
     {
-        public const string DEFAULTCONFIGFILE = "C:\\JalsaTo\\MDC Web Service\\MdcWebApi.config";
+        public const string DEFAULTCONFIGFILE = "C:\\Predator Software\\MDC Web Service\\MdcWebApi.config";
 
         private Configuration _apiConfig;
         private string _origFile;
