@@ -19,4 +19,14 @@ sed -e "s|\"WebApiPort\" value=\"[^\"]*\"|\"WebApiPort\" value=\"${MDC_WEB_PORT:
     -e "s|\"WebApiAuthMode\" value=\"[^\"]*\"|\"WebApiAuthMode\" value=\"${MDC_AUTH_MODE:-none}\"|" \
     -e "s|connectionString=\"[^\"]*\"|connectionString=\"$MDC_SQL_CONNECTION\"|" \
     "$BIN/MdcWebApi.config.blank" > "$RUN/MDC Web Service\\MdcWebApi.config"
-MONO_REGISTRY_PATH=$RUN/registry mono-service --no-daemon -d:"$BIN" "$BIN/MdcWebApiService.exe"
+# mono-service says through syslog whether the service started, and why not: without a syslog daemon,
+# print it here until mono-service ends
+if [ ! -S /dev/log ]; then
+    python3 -c 'import os, re, socket
+log = socket.socket(socket.AF_UNIX, socket.SOCK_DGRAM); log.bind("/dev/log"); log.settimeout(1); parent = os.getppid()
+while os.getppid() == parent:
+    try: print(re.sub(r"^<\d+>", "", log.recv(65536).decode(errors="replace")), flush=True)
+    except socket.timeout: pass
+os.remove("/dev/log")' &
+fi
+MONO_REGISTRY_PATH=$RUN/registry exec mono-service --no-daemon -d:"$BIN" "$BIN/MdcWebApiService.exe"

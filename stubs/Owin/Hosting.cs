@@ -46,6 +46,10 @@ namespace Microsoft.Owin.Hosting
                     HttpListenerContext context = await listener.GetContextAsync().ConfigureAwait(false);
                     _ = Task.Run(() => HandleAsync(context, app));
                 }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
                 catch (Exception)
                 {
                     // Closed, or a request the listener refused: the loop condition decides.
