@@ -195,6 +195,15 @@ namespace MdcWebApi.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, GetAs("api/machines", "bob"));
             Assert.Equal(HttpStatusCode.Unauthorized, GetAs("api/machines", null));
         }
+
+        [Fact]
+        public void TokenWithoutAWindowsUserIsRefused()
+        {
+            HttpResponseMessage response = _server.Client.PostAsync("token", new StringContent(
+                "grant_type=password&username=alice&password=", Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Equal("invalid_grant", (string)JToken.Parse(response.Content.ReadAsStringAsync().Result)["error"]);
+        }
     }
 
     [Collection("Server")]
