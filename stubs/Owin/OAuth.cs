@@ -73,13 +73,11 @@ namespace Microsoft.Owin.Security.OAuth
         public IOwinContext OwinContext { get; }
         public IOwinRequest Request => OwinContext.Request;
         public bool IsValidated { get; private set; }
-        public bool HasError { get; private set; }
         public string Error { get; private set; }
         public string ErrorDescription { get; private set; }
 
         protected bool MarkValidated()
         {
-            HasError = false;
             return IsValidated = true;
         }
 
@@ -89,7 +87,6 @@ namespace Microsoft.Owin.Security.OAuth
         {
             Error = error;
             ErrorDescription = errorDescription;
-            HasError = true;
             IsValidated = false;
         }
     }

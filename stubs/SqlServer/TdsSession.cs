@@ -232,34 +232,14 @@ namespace SqlServerStandIn
                     object value = r.ReadByte() switch { 0 => null, 1 => (object)(int)r.ReadByte(), 2 => (int)r.ReadInt16(), 4 => r.ReadInt32(), _ => r.ReadInt64() };
                     return (value, size == 8 ? NpgsqlDbType.Bigint : NpgsqlDbType.Integer);
                 }
-                case 0x68:   // BITN
-                    r.ReadByte();
-                    return (r.ReadByte() == 0 ? null : r.ReadByte() != 0, NpgsqlDbType.Boolean);
-                case 0x6D:   // FLTN
+                case 0xE7: case 0x63:   // NVARCHAR, NTEXT (a statement of over 4000 characters)
                 {
-                    r.ReadByte();
-                    byte length = r.ReadByte();
-                    return (length == 0 ? null : length == 4 ? (double)r.ReadSingle() : r.ReadDouble(), NpgsqlDbType.Double);
-                }
-                case 0x6F:   // DATETIMN: days since 1900 and 1/300 s, or (4 bytes) days and minutes
-                {
-                    r.ReadByte();
-                    byte length = r.ReadByte();
-                    object value = length == 0 ? null : length == 4
-                        ? SqlEpoch.AddDays(r.ReadUInt16()).AddMinutes(r.ReadUInt16())
-                        : SqlEpoch.AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() / 0.3));
-                    return (value, NpgsqlDbType.Timestamp);
-                }
-                case 0xE7: case 0xEF: case 0x63:   // NVARCHAR, NCHAR, NTEXT
-                case 0xA7: case 0xAF: case 0x23:   // VARCHAR, CHAR, TEXT
-                {
-                    bool isLong = type == 0x63 || type == 0x23;
+                    bool isLong = type == 0x63;
                     int size = isLong ? r.ReadInt32() : r.ReadUInt16();
                     r.ReadBytes(Collation.Length);
                     int length = isLong ? r.ReadInt32() : size == 0xFFFF ? -2 : r.ReadUInt16();
                     byte[] data = length == -2 ? ReadPlp(r) : length == -1 || length == 0xFFFF ? null : r.ReadBytes(length);
-                    Encoding encoding = (type & 0x40) != 0 ? Encoding.Unicode : Encoding.Latin1;
-                    return (data == null ? null : encoding.GetString(data), NpgsqlDbType.Text);
+                    return (data == null ? null : Encoding.Unicode.GetString(data), NpgsqlDbType.Text);
                 }
                 default:
                     throw new NotSupportedException($"The SQL Server stand-in takes no parameters of TDS type 0x{type:X2}.");
