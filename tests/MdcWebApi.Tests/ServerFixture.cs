@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
@@ -96,6 +97,17 @@ namespace MdcWebApi.Tests
             Startup.StartServer(WriteConfiguration(Path.Combine(Folder, authMode + ".config"), port, authMode));
             _authMode = authMode;
             Client = new HttpClient { BaseAddress = new Uri("http://localhost:" + port + "/") };
+        }
+
+        /// <summary>
+        /// POST /token with the password grant for a user name and an empty password.
+        /// </summary>
+        public HttpResponseMessage RequestToken(string userName)
+        {
+            return Client.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "grant_type", "password" }, { "username", userName }, { "password", "" }
+            })).Result;
         }
 
         public void Stop()

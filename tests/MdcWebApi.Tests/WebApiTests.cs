@@ -132,8 +132,7 @@ namespace MdcWebApi.Tests
         [Fact]
         public void TokenInNoneModeHoldsTheUserAndEveryPermission()
         {
-            HttpResponseMessage response = Send(HttpMethod.Post, "token", content: new StringContent(
-                "grant_type=password&username=carol&password=", Encoding.UTF8, "application/x-www-form-urlencoded"));
+            HttpResponseMessage response = _server.RequestToken("carol");
             JToken answer = JToken.Parse(response.Content.ReadAsStringAsync().Result);
             Assert.Equal("bearer", (string)answer["token_type"]);
 
@@ -199,8 +198,7 @@ namespace MdcWebApi.Tests
         [Fact]
         public void TokenWithoutAWindowsUserIsRefused()
         {
-            HttpResponseMessage response = _server.Client.PostAsync("token", new StringContent(
-                "grant_type=password&username=alice&password=", Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
+            HttpResponseMessage response = _server.RequestToken("alice");
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("invalid_grant", (string)JToken.Parse(response.Content.ReadAsStringAsync().Result)["error"]);
         }
