@@ -1,0 +1,1 @@
+<%@ Application Inherits="MdcWebApi.WebApiApplication" Language="C#" %>
