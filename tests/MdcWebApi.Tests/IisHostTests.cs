@@ -29,13 +29,14 @@ namespace MdcWebApi.Tests
         [Fact]
         public void SiteAnswersTheMachinesToAWindowsUserWithThePermission()
         {
+            string build = AppDomain.CurrentDomain.BaseDirectory;
             string site = Path.Combine(_server.Folder, "site");
             string bin = Path.Combine(site, "bin");
             Directory.CreateDirectory(bin);
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            foreach (string file in Directory.GetFiles(build))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site", "Global.asax"), Path.Combine(site, "Global.asax"));
-            XDocument config = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site", "Web.config"));
+            File.Copy(Path.Combine(build, "site", "Global.asax"), Path.Combine(site, "Global.asax"));
+            XDocument config = XDocument.Load(Path.Combine(build, "site", "Web.config"));
             config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString", ServerFixture.Connection);
             config.Root.Element("system.web").Add(new XElement("httpModules", new XElement("add",
                 new XAttribute("name", "WindowsUser"), new XAttribute("type", typeof(WindowsUserModule).AssemblyQualifiedName))));
@@ -67,7 +68,7 @@ namespace MdcWebApi.Tests
     }
 
     /// <summary>
-    /// A request whose Windows user IIS authenticated (LOGON_USER), if it has one.
+    /// A request with the Windows user IIS authenticated, if it has one; its status code, and when it ended.
     /// </summary>
     public class SiteRequest : SimpleWorkerRequest
     {
