@@ -77,7 +77,8 @@ namespace MdcWebApi.Tests
         public static Configuration WriteConfiguration(string file, int port, string authMode)
         {
             File.WriteAllText(file, string.Format(@"<configuration>
-                <appSettings><add key=""WebApiPort"" value=""{0}"" /><add key=""WebApiAuthMode"" value=""{1}"" /></appSettings>
+                <appSettings><add key=""WebApiPort"" value=""{0}"" /><add key=""WebApiAuthMode"" value=""{1}"" />
+                <add key=""WebApiCorsOrigins"" value=""http://other.example, http://browser.example"" /></appSettings>
                 <connectionStrings><clear /><add name=""mdc"" connectionString=""{2}"" providerName=""System.Data.SqlClient"" /></connectionStrings>
                 </configuration>", port, authMode, Connection));
             return ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);

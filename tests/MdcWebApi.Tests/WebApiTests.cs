@@ -1,10 +1,12 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using MdcWebApi.Authorization;
 using MdcWebApi.Data;
 using MdcWebApi.Models;
@@ -114,6 +116,22 @@ namespace MdcWebApi.Tests
         }
 
         [Fact]
+        public void StatsDatesMeanTheSameUnderAnotherCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.Equal(3d, MdcDatabase.GetStatsProductivity("2026-12-01", "2026-12-03").Single().setupTime);
+                Assert.Equal(3.5, MdcDatabase.GetStatsMachineDowntime("2026-12-01", "2026-12-03").Single().downTime);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void StartThatIsNoDateIsAServerError()
         {
             Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Get, "api/stats/productivity?start=someday&end=2026-12-03").StatusCode);
@@ -141,17 +159,26 @@ namespace MdcWebApi.Tests
             Assert.Equal(Permissions.GetFullPermissions().Length, ticket.Identity.FindAll(PredatorClaims.PERMISSION).Count());
         }
 
-        [Fact]
-        public void CorsPreflightAllowsTheOriginAndTokenHeader()
+        private HttpResponseMessage Preflight(string origin)
         {
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Options, "api/machines");
-            request.Headers.Add("Origin", "http://browser.example");
+            request.Headers.Add("Origin", origin);
             request.Headers.Add("Access-Control-Request-Method", "GET");
             request.Headers.Add("Access-Control-Request-Headers", "x-psi-token");
-            HttpResponseMessage response = _server.Client.SendAsync(request).Result;
+            return _server.Client.SendAsync(request).Result;
+        }
+
+        [Fact]
+        public void CorsPreflightAllowsATrustedOriginAndTokenHeader()
+        {
+            HttpResponseMessage response = Preflight("http://browser.example");
 
             Assert.Equal("http://browser.example", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Contains("x-psi-token", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+
+            HttpResponseMessage foreign = Preflight("http://foreign.example");
+            Assert.False(foreign.Headers.Contains("Access-Control-Allow-Origin"));
+            Assert.False(foreign.Headers.Contains("Access-Control-Allow-Credentials"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using MdcWebApi.Models;
 
@@ -30,6 +31,8 @@ namespace MdcWebApi.Data
         public const int DBVERSION_SQL_V11 = 3100;
         public const int DBVERSION_ORACLE_V11 = 3267;
         public const int DBVERSION_ACCESS_V11 = 2926;
+        // Date parameters are bound as text in the form the queries convert (Oracle: 'MM/DD/YYYY hh:mi:ss AM')
+        public const string DATE_PARAMETER_FORMAT = "MM/dd/yyyy hh:mm:ss tt";
         //
         // Private members
         //
@@ -724,8 +727,8 @@ namespace MdcWebApi.Data
                 DateTime start_time_stamp = Convert.ToDateTime(start_date);
                 DateTime end_time_stamp   = Convert.ToDateTime(end_date);
                 //
-                start_date = start_time_stamp.ToString();
-                end_date   = end_time_stamp.ToString();
+                start_date = start_time_stamp.ToString(DATE_PARAMETER_FORMAT, CultureInfo.InvariantCulture);
+                end_date   = end_time_stamp.ToString(DATE_PARAMETER_FORMAT, CultureInfo.InvariantCulture);
                 //
                 DbParameter startDateParam = command.CreateParameter();
                 startDateParam.ParameterName = _cmdTextProvider.MakeParameterName("StartDate");
@@ -799,8 +802,8 @@ namespace MdcWebApi.Data
                 DateTime start_time_stamp = Convert.ToDateTime(start_date);
                 DateTime end_time_stamp   = Convert.ToDateTime(end_date);
                 //
-                start_date = start_time_stamp.ToString();
-                end_date   = end_time_stamp.ToString();
+                start_date = start_time_stamp.ToString(DATE_PARAMETER_FORMAT, CultureInfo.InvariantCulture);
+                end_date   = end_time_stamp.ToString(DATE_PARAMETER_FORMAT, CultureInfo.InvariantCulture);
                 //
                 DbParameter startDateParam = command.CreateParameter();
                 startDateParam.ParameterName = _cmdTextProvider.MakeParameterName("StartDate");

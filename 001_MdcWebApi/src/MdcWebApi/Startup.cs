@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web.Http;
 using System.Configuration;
 using System.Net;
@@ -30,6 +31,7 @@ namespace MdcWebApi
         /// </summary>
         private static IDisposable webapp;
         private static Configuration _apiConfig = null;
+        private static bool _https;
 
         public static void StartServer(Configuration apiConfig)
         {
@@ -46,7 +48,7 @@ namespace MdcWebApi
 
             //WebApiPort.  The port that the api responds on 
             string _port = _apiConfig.AppSettings.Settings["WebApiPort"].Value;
-            bool _https = _apiConfig.AppSettings.Settings["WebApiHttps"] != null && _apiConfig.AppSettings.Settings["WebApiHttps"].Value == "true";
+            _https = _apiConfig.AppSettings.Settings["WebApiHttps"] != null && _apiConfig.AppSettings.Settings["WebApiHttps"].Value == "true";
 
             // make sure we are connected to the correct version of the database
             if (!MdcDatabase.IsValidVersion())
@@ -78,7 +80,8 @@ namespace MdcWebApi
         private string GetAppFolderPath()
         {
             string appFolderPath = "";
-            RegistryKey predatorKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Predator\Paths\", false);
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey predatorKey = baseKey.OpenSubKey(@"SOFTWARE\Predator\Paths\", false))
             if (predatorKey != null)
             {
                 var pathname = predatorKey.GetValue(null);
@@ -208,8 +211,8 @@ namespace MdcWebApi
             OAuthAuthorizationServerOptions OAuthOptions 
                 = new OAuthAuthorizationServerOptions
                 {
-                    //For Dev enable http
-                    AllowInsecureHttp           = true,
+                    //Plain http only where the service itself runs on http (WebApiHttps not true)
+                    AllowInsecureHttp           = !_https,
                     AccessTokenExpireTimeSpan   = TimeSpan.FromHours(12),
                     TokenEndpointPath           = new Microsoft.Owin.PathString("/token"), 
                     AccessTokenFormat
@@ -254,7 +257,11 @@ namespace MdcWebApi
                 policy.Headers.Add("x-psi-token");
                 policy.Headers.Add("x-psi-data");
                 policy.ExposedHeaders.Add("Content-Disposition");
-                policy.Origins.Add(request.Headers.Get("Origin"));
+                // only the origins trusted in WebApiCorsOrigins (comma separated) may call with credentials
+                string origin = request.Headers.Get("Origin");
+                var trusted = _apiConfig.AppSettings.Settings["WebApiCorsOrigins"];
+                if (trusted != null && trusted.Value.Split(',').Select(o => o.Trim()).Contains(origin, StringComparer.OrdinalIgnoreCase))
+                    policy.Origins.Add(origin);
                 return Task.FromResult<CorsPolicy>(policy);
             }
         }
