@@ -117,7 +117,9 @@ namespace MdcWebApiConfig
                 keyValue = subKey.GetValue(null);
                 if (keyValue != null)
                     apiBaseDir = keyValue.ToString();
+                subKey.Dispose();
             }
+            regKey.Dispose();
 
             String pathToConfig = "";
             if (apiBaseDir.Trim().Length == 0)
@@ -151,6 +153,7 @@ namespace MdcWebApiConfig
                 {
                     MessageBox.Show(String.Format("Configuration file not found : {0}", copyFile));
                     Application.Current.Shutdown();       // die if it doesnt
+                    return;
                 }
                 else
                 {
@@ -161,6 +164,7 @@ namespace MdcWebApiConfig
                     {
                         MessageBox.Show("Could not save new configuration file. Check your permissions or run as Administrator");
                         Application.Current.Shutdown();
+                        return;
                     } // try-catch
                 } // if
             } // if
@@ -179,6 +183,7 @@ namespace MdcWebApiConfig
             {
                 MessageBox.Show("Invalid configuration file specified.");
                 Application.Current.Shutdown();
+                return;
             }
 
             ConfigurationSection connStringsSection = _apiConfig.GetSection("connectionStrings");
@@ -219,7 +224,7 @@ namespace MdcWebApiConfig
             KeyValueConfigurationCollection kvSettings = _apiConfig.AppSettings.Settings;
 
             // Set the values of the form controls
-            port.Text = kvSettings["WebApiPort"].Value.ToString();
+            port.Text = (kvSettings["WebApiPort"]) != null ? kvSettings["WebApiPort"].Value : "";
             useHttps.IsChecked = ((kvSettings["WebApiHttps"]) != null && kvSettings["WebApiHttps"].Value == "true") ? true : false ;
             useWindowsAuth.IsChecked = ((kvSettings["WebApiAuthMode"]) != null && kvSettings["WebApiAuthMode"].Value == "windows") ? true : false;
 
@@ -372,7 +377,7 @@ namespace MdcWebApiConfig
 
                 _apiConfig.Save(ConfigurationSaveMode.Minimal, false);
             }
-            catch (ConfigurationErrorsException)
+            catch (Exception)
             {
                 MessageBox.Show("Could not save new configuration file. Check your permissions or run as Administrator");
                 Application.Current.Shutdown();
