@@ -19,7 +19,8 @@ namespace MdcWebApiService
         {
             string XMLPath = "";
             Microsoft.Win32.RegistryKey swRegKey;
-            swRegKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Predator\Paths\", false);
+            Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
+            swRegKey = baseKey.OpenSubKey(@"SOFTWARE\Predator\Paths\", false);
 
             if (swRegKey != null)
             {
@@ -28,7 +29,9 @@ namespace MdcWebApiService
                 {
                     XMLPath = _Temp.ToString();
                 }
+                swRegKey.Dispose();
             }
+            baseKey.Dispose();
 
             string _FilePath = "";
 
