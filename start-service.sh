@@ -11,7 +11,7 @@ if [ -z "$MDC_SQL_CONNECTION" ]; then
     exec stubs/SqlServer/with-sqlserver.sh "$0" "$@"
 fi
 RUN=${MDC_RUN_DIR:-$PWD/run}
-BIN=$PWD/003_MdcWebApiService/src/MdcWebApiService/MdcWebApiService/bin/Debug/net48
+BIN=$PWD/src/MdcWebApiService/bin/Debug/net48
 REG=$RUN/registry/LocalMachine/software/predator/paths
 mkdir -p "$REG" "$RUN/MDC Web Service\\Apps\\MDC Executive"
 echo "<values><value name=\"\" type=\"string\">$RUN/</value></values>" > "$REG/values.xml"
