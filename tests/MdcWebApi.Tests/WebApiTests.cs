@@ -254,7 +254,7 @@ namespace MdcWebApi.Tests
             }
             finally
             {
-                ServerFixture.Execute("UPDATE T_SFC_DB_ITEM SET DB_ITEM_VALUE = 3100 WHERE DB_ITEM_CODE = 1");
+                ServerFixture.Execute("UPDATE T_SFC_DB_ITEM SET DB_ITEM_VALUE = " + MdcDatabase.DBVERSION_SQL_V11 + " WHERE DB_ITEM_CODE = 1");
             }
         }
     }

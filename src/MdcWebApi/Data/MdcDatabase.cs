@@ -572,7 +572,7 @@ namespace MdcWebApi.Data
                 //
                 DbParameter userDTParam = command.CreateParameter();
                 userDTParam.ParameterName = _cmdTextProvider.MakeParameterName("BothTypes");
-                userDTParam.Value         = 2;
+                userDTParam.Value         = DowntimeCode.CODE_TYPE_BOTH;
                 userDTParam.DbType        = DbType.Int32;
                 command.Parameters.Add(userDTParam);
                 //

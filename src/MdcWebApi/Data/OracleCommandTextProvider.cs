@@ -254,7 +254,7 @@ order by DEPT, DOWNTIME_CODE_NUMBER";
 
         public int GetDbVersionMin()
         {
-            return 3267;
+            return MdcDatabase.DBVERSION_ORACLE_V11;
         }
 
 

@@ -357,7 +357,7 @@ ORDER BY DOWNTIME_CODE_NUMBER;";
 
 		public int GetDbVersionMin()
 		{
-			return 3100;
+			return MdcDatabase.DBVERSION_SQL_V11;
 		}
 
 		public string MakeParameterName(string name)
