@@ -280,14 +280,14 @@ order by DEPT, DOWNTIME_CODE_NUMBER";
             return (int)rdr.GetDecimal(col);
         }
 
-        public double MakeDoubleFromReaderObject(DbDataReader rdr, string colname, double defaultval = (double)0)
+        public double MakeDoubleFromReaderObject(DbDataReader rdr, string colname, double defaultval = 0.0)
         {
             var col = rdr.GetOrdinal(colname);
             if (rdr.IsDBNull(col))
             {
                 return defaultval;
             }
-            return (double)rdr.GetDouble(col);
+            return rdr.GetDouble(col);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace MdcWebApi.Models
             {
                 _permissionDict.Add(perm, Enum.GetName(typeof(Permission), perm).Replace("OBJECT_CODE_", ""));
             }
-            _fullPermissions = Enum.GetValues(typeof(Permission)).AsQueryable().Cast<int>().Select(x => x).ToArray();
+            _fullPermissions = Enum.GetValues(typeof(Permission)).Cast<int>().ToArray();
         }
 
         private static readonly Permissions _instance = new Permissions();
