@@ -17,17 +17,17 @@ namespace MdcWebApiService
 
         private string GetConfigFilePath()
         {
-            string XMLPath = "";
+            string apiBaseDir = "";
             Microsoft.Win32.RegistryKey swRegKey;
             Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
             swRegKey = baseKey.OpenSubKey(@"SOFTWARE\Predator\Paths\", false);
 
             if (swRegKey != null)
             {
-                object _Temp = swRegKey.GetValue(null);
-                if (_Temp != null)
+                object keyValue = swRegKey.GetValue(null);
+                if (keyValue != null)
                 {
-                    XMLPath = _Temp.ToString();
+                    apiBaseDir = keyValue.ToString();
                 }
                 swRegKey.Dispose();
             }
@@ -35,13 +35,13 @@ namespace MdcWebApiService
 
             string _FilePath = "";
 
-            if (XMLPath.Trim().Length == 0)
+            if (apiBaseDir.Trim().Length == 0)
             {
                 _FilePath = @"C:\Predator Software\MDC Web Service\MdcWebApi.config";
             }
             else
             {
-                _FilePath = XMLPath + @"MDC Web Service\MdcWebApi.config";
+                _FilePath = apiBaseDir + @"MDC Web Service\MdcWebApi.config";
             }
                         
             return _FilePath;
